@@ -75,6 +75,7 @@ namespace AppCodeTraceCmd
                     if (!info.Exists)
                     {
                         Console.WriteLine("Configuration file doesn't exist, please supply a valid file along with path!!!");
+                        ConfigFile = null;
                         break;
                     }
                     ConfigFile = config;
@@ -99,8 +100,8 @@ namespace AppCodeTraceCmd
                 ++i;
             }
 
-            // ConfigFile always has a default, so this succeeds exactly when a valid -input was
-            // seen before parsing stopped.
+            // ConfigFile has a default and is cleared only by a missing -config file, so this
+            // succeeds when a valid -input was seen and no named configuration is missing.
             if (InputFile != null && ConfigFile != null)
                 ret = true;
 
@@ -178,7 +179,7 @@ namespace AppCodeTraceCmd
                 /*  To write to windows locked application, first we need to read,patch,and write the locked file concurrently.
                  *  Following function does the same.
                  */
-                if (injector.ReadAndWriteFile(prog.InputFile, prog.InputFile, ref modifiedFilePath))
+                if (injector.ReadAndWriteFile(prog.InputFile, prog.InputFile, out modifiedFilePath))
                 {
                     logMessage(prog.InputFile + " written successfully");
                 }
@@ -191,7 +192,7 @@ namespace AppCodeTraceCmd
                 return;
             }
 
-            if ( injector.ProcessFile(prog.InputFile, ref excAssembly, ref modifiedFilePath) )
+            if ( injector.ProcessFile(prog.InputFile, ref excAssembly, out modifiedFilePath) )
             {
                 logMessage(prog.InputFile + " patched successfully");
 

@@ -29,6 +29,12 @@ namespace Instrumentor
     {
         public event TraceLoggerServer.OnMessageReceivedDelegate OnMessageReceived;
 
+        // No lease: the published object answers for as long as TraceLoggerServer runs.
+        public override object InitializeLifetimeService()
+        {
+            return null;
+        }
+
         public void LogFuncDetails(string message)
         {
             // With no subscribers the message is dropped rather than queued, so listeners must

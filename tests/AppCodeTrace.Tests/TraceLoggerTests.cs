@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Instrumentor;
+using Xunit;
+using static AppCodeTrace.Tests.Helpers;
+using Logger = TraceLogger.TraceLogger;
+
+namespace AppCodeTrace.Tests
+{
+    /// <summary>
+    /// A receiver runs before any test of the collection calls TraceLogger, whose first failed
+    /// send would otherwise stop IPC for the rest of the process.
+    /// </summary>
+    public class ServerFixture : IDisposable
+    {
+        public readonly List<string> Received = new List<string>();
+        public readonly TraceLoggerMessage Message;
+
+        public ServerFixture()
+        {
+            Message = TraceLoggerServer.Start();
+            Message.OnMessageReceived += message => Received.Add(message);
+        }
+
+        public void Dispose()
+        {
+            TraceLoggerServer.Stop();
+        }
+    }
+
+    [CollectionDefinition("TraceLogger")]
+    public class TraceLoggerCollection : ICollectionFixture<ServerFixture> { }
+
+    [Collection("TraceLogger")]
+    public class TraceLoggerTests
+    {
+        readonly ServerFixture server;
+        readonly string file = Path.Combine(NewDir(), "app.dll.log");
+
+        public TraceLoggerTests(ServerFixture server)
+        {
+            this.server = server;
+            server.Received.Clear();
+            Logger._logEnable = true;
+            Logger._logPath = "";
+        }
+
+        [Fact]
+        public void J14_OtherRecordForms()
+        {
+            Logger.LogUserFnDetailsForCmd(file, "Entered", "A.Run", "x", "a.cs:1");
+            Logger.LogSysFnDetailsForCmd(file, "A", "Run", "x", "a.cs", 2, 3, "Sys.Call");
+            Logger.LogSysFnDetails(file, "A", "Run", "x", "a.cs", 2, 3, "Sys.Call");
+            Logger.LogUserFnDetailsForCmd(file, "Returned", "A.Run", null, null);
+            Logger.LogSysFnDetails(file, "A", "Run", "x", "a.cs", 4, 5, "Sys.Late");
+            Logger.LogUserFnDetailsByIPC(file, "B", "Go", "y", "b.cs", 6, 7, "");
+            Logger.LogSysFnDetailsByIPC(file, "B", "Go", "y", "b.cs", 6, 7, "Sys.X");
+
+            Assert.Equal(new[] {
+                "   Entered A.Run [x] a.cs:1",
+                "      Call Sys.Call[A.Run(x)]; a.cs; 2:3",
+                "      Call Sys.Call <-- A.Run(x) - a.cs-2:3",
+                "   Returned A.Run",
+                "   Call Sys.Late <-- A.Run(x) - a.cs-4:5",
+                "Start B.Go(y) - b.cs-6:7",
+                "Call Sys.X --> B.Go(y) - b.cs-6:7" }, File.ReadAllLines(file));
+            Assert.Equal(new[] {
+                "1|Sys.Call|a.cs|2|3|A.Run(x)",
+                "1|Sys.Late|a.cs|4|5|A.Run(x)",
+                "0|B.Go(y)|b.cs|6|7|-",
+                "1|Sys.X|b.cs|6|7|B.Go(y)" }, server.Received);
+        }
+
+        [Fact]
+        public void DepthFollowsTheCallList()
+        {
+            Logger.LogUserFnDetails(file, "Entered", "Outer", "");
+            Logger.LogUserFnDetails(file, "Entered", "Inner", "i.cs?1?2", null);
+            Logger.LogUserFnDetails(file, "Entered", "Pair", "", null, "b");
+            Logger.LogUserFnDetails(file, "Returned", "Pair", "", null, "b");
+            Logger.LogUserFnDetails(file, "Returned", "Unknown", "");
+            Logger.LogUserFnDetails(file, "Returned", "Inner", "");
+            Logger.LogUserFnDetails(file, "Called", "Sys.Call", "");
+            Logger.LogUserFnDetails(file, "Returned", "Outer", "");
+
+            Assert.Equal(new[] {
+                "   Entered;Outer",
+                "      Entered;Inner;i.cs?1?2;[null]",
+                "         Entered;Pair;[,b]",
+                "         Returned Pair",
+                "      Returned Unknown",
+                "      Returned Inner",
+                "   Called Sys.Call",
+                "   Returned Outer" }, File.ReadAllLines(file));
+            Assert.Equal("   Entered|Outer||", server.Received[0]);
+            Assert.Equal("         Entered|Pair||,b", server.Received[2]);
+        }
+
+        [Fact]
+        public void PerThreadFileReplacesTheCallersFile()
+        {
+            string dir = NewDir();
+            Logger._logEnable = false;
+            Logger._logPath = dir;
+            Logger.LogUserFnDetails(file, "Entered", "Off", "");
+            Assert.False(File.Exists(file));
+            Assert.Empty(server.Received);
+
+            string perThread = dir + "\\" + Process.GetCurrentProcess().Id + "." + Thread.CurrentThread.ManagedThreadId + ".log";
+            File.WriteAllText(perThread, "Trace for request\n");
+            Logger.LogUserFnDetails(file, "Entered", "On", "");
+            Logger.LogUserFnDetails(file, "Returned", "On", "");
+            Assert.False(File.Exists(file));
+            Assert.Equal("Trace for request\n   Entered;On\r\n   Returned On\r\n", File.ReadAllText(perThread));
+        }
+
+        [Fact]
+        public void J14_ConfigurationFromRegistryElseBesideTheLogger()
+        {
+            string app = SampleCopy(), config = WriteConfig("0");
+            RunTool("-input " + app + " -config " + config);
+            string log = Path.Combine(Path.GetDirectoryName(config), "logs", "SampleApp.exe.log");
+
+            RunMono(Path.GetDirectoryName(app), app, "");
+            Assert.False(File.Exists(log));
+
+            string registry = NewDir(), key = Path.Combine(registry, "LocalMachine", "software", "appcodetrace");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"defaultConfig\" type=\"string\">"
+                + WriteConfig("1", NewDir()) + "</value></values>");
+            RunMono(Path.GetDirectoryName(app), app, "", registry);
+            Assert.Contains("   Entered;System.Void SampleApp.Program::Main(System.String[]);-?-?-;[System.String[]]", File.ReadAllLines(log));
+        }
+    }
+}
