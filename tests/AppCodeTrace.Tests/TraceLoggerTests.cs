@@ -49,6 +49,19 @@ namespace AppCodeTrace.Tests
         }
 
         [Fact]
+        public void J9_RecordsArriveAtTheReceiver()
+        {
+            Logger.LogUserFnDetails(file, "Entered", "NS.C::Run", "/src/a.cs?12?5", 7, "x");
+            Logger.LogUserFnDetails(file, "Returned", "NS.C::Run", "-?-?-");
+
+            TraceMessage entered = new TraceMessage(server.Received[0]);
+            Assert.Equal(new object[] { (ushort)1, "NS.C::Run", "a.cs", 12, 5, "7,x" },
+                new object[] { entered.Type, entered.FuncName, entered.FileName, entered.LineNo, entered.ColumnNo, entered.Values });
+            TraceMessage returned = new TraceMessage(server.Received[1]);
+            Assert.Equal(new object[] { (ushort)2, "NS.C::Run", 0 }, new object[] { returned.Type, returned.FuncName, returned.LineNo });
+        }
+
+        [Fact]
         public void J14_OtherRecordForms()
         {
             Logger.LogUserFnDetailsForCmd(file, "Entered", "A.Run", "x", "a.cs:1");
