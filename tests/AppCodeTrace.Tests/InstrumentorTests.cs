@@ -54,7 +54,7 @@ namespace AppCodeTrace.Tests
             TypeDefinition calculator = patched.MainModule.GetType("SampleApp.Calculator");
             Assert.True(CallsLogger(calculator.Methods.First(m => m.Name == "Add")));
             Assert.False(CallsLogger(calculator.Methods.First(m => m.Name == "Greet")));
-            Assert.False(patched.MainModule.GetType("SampleApp.Excluded").Methods.Any(CallsLogger));
+            Assert.DoesNotContain(patched.MainModule.GetType("SampleApp.Excluded").Methods, CallsLogger);
 
             StringWriter text = new StringWriter();
             excluded.DumpXML(new XmlTextWriter(text), "\t\t");
