@@ -11,7 +11,7 @@ namespace AppCodeTrace.Tests
     public class HandleTests
     {
         const string InUse = "The binaries are already is use by other processes, please stop the process before start patching.";
-        static readonly string HandleTool = Path.GetFullPath(Path.Combine(OutDir, "../../../../../stubs/handle/handle"));
+        static readonly string HandleTool = Path.Combine(RepoDir, "stubs/handle/handle");
 
         // A descriptor that Mono does not own, so closing it behind Mono's back is safe.
         [DllImport("libc")]

@@ -12,6 +12,7 @@ namespace AppCodeTrace.Tests
     {
         public static readonly string OutDir = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string ToolExe = Path.Combine(OutDir, "AppCodeTraceCmd.exe");
+        public static readonly string RepoDir = Path.GetFullPath(Path.Combine(OutDir, "../../../../.."));
 
         public static string NewDir()
         {
