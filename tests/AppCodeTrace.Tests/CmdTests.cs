@@ -70,8 +70,6 @@ namespace AppCodeTrace.Tests
         [Fact]
         public void J4_SilverlightManifestGainsOneLoggerPart()
         {
-            Directory.CreateDirectory(Path.Combine(OutDir, "backup"));
-            Directory.CreateDirectory(Path.Combine(OutDir, "logs"));
             string app = SampleCopy();
             string manifest = Path.Combine(Path.GetDirectoryName(app), "AppManifest.xaml");
             File.WriteAllText(manifest, "<Deployment xmlns=\"http://schemas.microsoft.com/client/2007/deployment\" "

@@ -14,6 +14,14 @@ namespace AppCodeTrace.Tests
         public static readonly string ToolExe = Path.Combine(OutDir, "AppCodeTraceCmd.exe");
         public static readonly string RepoDir = Path.GetFullPath(Path.Combine(OutDir, "../../../../.."));
 
+        // The build makes the shipped configuration's folders beside AppCodeTraceCmd.exe; the tests
+        // run the copy of the tool in their own folder.
+        static Helpers()
+        {
+            Directory.CreateDirectory(Path.Combine(OutDir, "backup"));
+            Directory.CreateDirectory(Path.Combine(OutDir, "logs"));
+        }
+
         public static string NewDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "act-" + Guid.NewGuid().ToString("N"));
