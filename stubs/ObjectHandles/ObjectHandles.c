@@ -11,7 +11,7 @@
 #include <string.h>
 #include <unistd.h>
 
-/* Calls found(fd, path) for each descriptor of pid whose path starts with prefix. */
+/* Calls found(pid, fd, path, data) for each descriptor of pid whose path starts with prefix. */
 static int each_file(int pid, const char *prefix, void (*found)(int, int, const char *, void *), void *data)
 {
     char dirPath[64], linkPath[PATH_MAX], target[PATH_MAX];
