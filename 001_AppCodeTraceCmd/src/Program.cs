@@ -254,11 +254,11 @@ namespace AppCodeTraceCmd
                     if (flag == false)
                     {
                         // The new element uses the deployment namespace, matching the existing
-                        // parts.
+                        // parts; its x:Name is XAML's, as theirs is.
                         XmlNode node = doc.CreateNode(XmlNodeType.Element, "AssemblyPart",
                             "http://schemas.microsoft.com/client/2007/deployment");
                         XmlAttribute xattr = doc.CreateAttribute("x:Name",
-                            "http://schemas.microsoft.com/client/2007/deployment");
+                            "http://schemas.microsoft.com/winfx/2006/xaml");
                         xattr.Value = "TraceLogger";
                         XmlAttribute attr = doc.CreateAttribute("Source"); 
                         attr.Value = "TraceLogger.dll";
@@ -277,7 +277,10 @@ namespace AppCodeTraceCmd
                     doc.Save(appmanifestpath);
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                logMessage("Failed to add TraceLogger to " + appmanifestpath + ", error: " + ex.Message);
+            }
         }
 
 

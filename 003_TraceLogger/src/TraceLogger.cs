@@ -7,6 +7,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Reflection;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
@@ -18,8 +19,8 @@ using System.IO.IsolatedStorage;
 namespace TraceLogger
 {
     /// <summary>
-    /// Static tracer shared by every thread of the process; the depth counter and call list are not
-    /// locked.
+    /// Static tracer shared by every thread of the process; the depth counter, call list and log
+    /// file writes are locked on funcList.
     /// </summary>
     public class TraceLogger
     {
@@ -58,7 +59,7 @@ namespace TraceLogger
         /// </summary>
         static TraceLogger()
         {
-            ipc = new IpcChannel("TraceLoggerClient");
+            ipc = new IpcChannel();
             ChannelServices.RegisterChannel(ipc, false);
             ipcError = false;
             
@@ -454,44 +455,47 @@ namespace TraceLogger
             string tabString = string.Empty;
             // Depth rises before the line is built, so the first entered method is indented one
             // level.
-            if (callType == "Entered")
+            lock (funcList)
             {
-                tabCount++;
-                FuncData data = new FuncData(methodName, tabCount);
-                funcList.Add(data);
-                tabString = getTabs(tabCount);
-                logStr = tabString + callType + ";" + methodName;
-                if (lineDetails != null && lineDetails.Length > 0)
+                if (callType == "Entered")
                 {
-                  logStr += ";" + lineDetails;
+                    tabCount++;
+                    FuncData data = new FuncData(methodName, tabCount);
+                    funcList.Add(data);
+                    tabString = getTabs(tabCount);
+                    logStr = tabString + callType + ";" + methodName;
+                    if (lineDetails != null && lineDetails.Length > 0)
+                    {
+                      logStr += ";" + lineDetails;
+                    }
+                    if (values.Length > 0)
+                    {
+                       logStr += ";" + "[" + values + "]";
+                    }
+                    logStr += "\r\n";
                 }
-                if (values.Length > 0)
+                else
                 {
-                   logStr += ";" + "[" + values + "]";
+                    // Exit lines use the depth before it is lowered, so they align with the matching
+                    // "Entered" line.
+                    tabString = getTabs(tabCount);
+                    logStr = tabString + callType + " " + methodName;
+                    if (lineDetails != null && lineDetails.Length > 0)
+                    {
+                        logStr += ";" + lineDetails;
+                    }
+                    logStr += "\r\n";
+                    // Unmatched exits leave the depth unchanged; with recursion the earliest
+                    // same-named entry is the one removed.
+                    FuncData foundFunc = funcList.Find(fdata => fdata.funcName == methodName);
+                    if (foundFunc != null)
+                    {
+                        tabCount--;
+                        funcList.Remove(foundFunc);
+                    }
                 }
-                logStr += "\r\n";
+                File.AppendAllText(fileName, logStr);
             }
-            else
-            {
-                // Exit lines use the depth before it is lowered, so they align with the matching
-                // "Entered" line.
-                tabString = getTabs(tabCount);
-                logStr = tabString + callType + " " + methodName;
-                if (lineDetails != null && lineDetails.Length > 0)
-                {
-                    logStr += ";" + lineDetails;
-                }
-                logStr += "\r\n";
-                // Unmatched exits leave the depth unchanged; with recursion the earliest
-                // same-named entry is the one removed.
-                FuncData foundFunc = funcList.Find(fdata => fdata.funcName == methodName);
-                if (foundFunc != null)
-                {
-                    tabCount--;
-                    funcList.Remove(foundFunc);
-                }
-            }
-            File.AppendAllText(fileName, logStr);
             // IPC record: "<indent><callType>|<method>|<line details>|<values>".
             logStr = string.Format("{0}|{1}|{2}|{3}", tabString + callType, methodName, lineDetails, values);
             CallIPCFunc(fileName, logStr);
@@ -504,35 +508,38 @@ namespace TraceLogger
         public static void LogUserFnDetailsForCmd(String fileName, String callType, string methodName,  object values, string lineDetails)
         {
             string logStr = string.Empty;
-            if (callType == "Entered")
+            lock (funcList)
             {
-                tabCount++;
-                FuncData data = new FuncData(methodName, tabCount);
-                funcList.Add(data);
-                logStr = getTabs(tabCount) + callType + " " + methodName;
-                if (values != null)
+                if (callType == "Entered")
                 {
-                    string valueStr = values.ToString();
-                    logStr = logStr + " " + "[" + valueStr + "]";
+                    tabCount++;
+                    FuncData data = new FuncData(methodName, tabCount);
+                    funcList.Add(data);
+                    logStr = getTabs(tabCount) + callType + " " + methodName;
+                    if (values != null)
+                    {
+                        string valueStr = values.ToString();
+                        logStr = logStr + " " + "[" + valueStr + "]";
+                    }
+                    if (lineDetails != null && lineDetails.Length > 0)
+                    {
+                        logStr += " " + lineDetails;
+                    }
+                    logStr += "\r\n";
                 }
-                if (lineDetails != null && lineDetails.Length > 0)
+                else
                 {
-                    logStr += " " + lineDetails;
-                }
-                logStr += "\r\n";
-            }
-            else
-            {
-                logStr = getTabs(tabCount) + callType + " " + methodName + "\r\n";
+                    logStr = getTabs(tabCount) + callType + " " + methodName + "\r\n";
 
-                FuncData foundFunc = funcList.Find(fdata => fdata.funcName == methodName);
-                if (foundFunc != null)
-                {
-                    tabCount--;
-                    funcList.Remove(foundFunc);
+                    FuncData foundFunc = funcList.Find(fdata => fdata.funcName == methodName);
+                    if (foundFunc != null)
+                    {
+                        tabCount--;
+                        funcList.Remove(foundFunc);
+                    }
                 }
+                File.AppendAllText(fileName, logStr);
             }
-            File.AppendAllText(fileName, logStr);
         }
 
         public static void TestLib()
@@ -547,9 +554,12 @@ namespace TraceLogger
         public static void LogUserFnDetailsEmpty(String fileName, String typeName, string methodName, string argList, String codeFileName, int codeLineNumber, int codeColumnNumber, string extraArg)
         {
             String ss1 = getTabs(tabCount) + "Start " + typeName + "." + methodName + "(" + argList + "); " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
-            FuncData data = new FuncData(typeName + "." + methodName, tabCount);
-            funcList.Add(data);
-            tabCount++;
+            lock (funcList)
+            {
+                FuncData data = new FuncData(typeName + "." + methodName, tabCount);
+                funcList.Add(data);
+                tabCount++;
+            }
         }
 
         /// <summary>
@@ -560,14 +570,17 @@ namespace TraceLogger
         {
             int tabVal = 0;
             FuncData data = new FuncData(parentTypeName + "." + parentMethodName, tabVal);
-            int index = funcList.LastIndexOf(data);
-            if (index != -1)
+            lock (funcList)
             {
-                tabVal = funcList[index].tabValue;
+                int index = funcList.LastIndexOf(data);
+                if (index != -1)
+                {
+                    tabVal = funcList[index].tabValue;
+                }
+                tabVal++;
+                String ss1 = getTabs(tabVal) + "Call " + methodName + " <-- " + parentTypeName + "." + parentMethodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
+                File.AppendAllText(fileName, ss1);
             }
-            tabVal++;
-            String ss1 = getTabs(tabVal) + "Call " + methodName + " <-- " + parentTypeName + "." + parentMethodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
-            File.AppendAllText(fileName, ss1);
 
             string ss = string.Format("1|{0}|{1}|{2}|{3}|{4}.{5}({6})", methodName, codeFileName, codeLineNumber, codeColumnNumber, parentTypeName, parentMethodName, argList );
             CallIPCFunc(fileName, ss);
@@ -578,14 +591,17 @@ namespace TraceLogger
         {
             int tabVal = 0;
             FuncData data = new FuncData(parentTypeName + "." + parentMethodName, tabVal);
-            int index = funcList.LastIndexOf(data);
-            if (index != -1)
+            lock (funcList)
             {
-                tabVal = funcList[index].tabValue;
+                int index = funcList.LastIndexOf(data);
+                if (index != -1)
+                {
+                    tabVal = funcList[index].tabValue;
+                }
+                tabVal++;
+                string ss1 = getTabs(tabVal) + "Call " + methodName + "[" + parentTypeName + "." + parentMethodName + "(" + argList + ")]; " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
+                File.AppendAllText(fileName, ss1);
             }
-            tabVal++;
-            string ss1 = getTabs(tabVal) + "Call " + methodName + "[" + parentTypeName + "." + parentMethodName + "(" + argList + ")]; " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
-            File.AppendAllText(fileName, ss1);
 
         }
 
@@ -596,10 +612,13 @@ namespace TraceLogger
         {
             int tabVal = 0;
             FuncData data = new FuncData(parentTypeName + "." + parentMethodName, tabVal);
-            int index = funcList.LastIndexOf(data);
-            if (index != -1)
+            lock (funcList)
             {
-                tabVal = funcList[index].tabValue;
+                int index = funcList.LastIndexOf(data);
+                if (index != -1)
+                {
+                    tabVal = funcList[index].tabValue;
+                }
             }
             tabVal++;
             String ss1 = getTabs(tabVal) + "Call " + methodName + "[" + parentTypeName + "." + parentMethodName + "(" + argList + ")]; " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
@@ -612,7 +631,10 @@ namespace TraceLogger
         public static void LogUserFnDetailsByIPC(String fileName, String typeName, string methodName, string argList, String codeFileName, int codeLineNumber, int codeColumnNumber, string extraArg)
         {
             string ss1 = "Start " + typeName + "." + methodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
-            File.AppendAllText(fileName, ss1);
+            lock (funcList)
+            {
+                File.AppendAllText(fileName, ss1);
+            }
 
             string ss = string.Format("0|{0}.{1}({2})|{3}|{4}|{5}|-", typeName, methodName, argList, codeFileName, codeLineNumber, codeColumnNumber );
             CallIPCFunc(fileName, ss);
@@ -621,7 +643,10 @@ namespace TraceLogger
         public static void LogSysFnDetailsByIPC(String fileName, String parentTypeName, string parentMethodName, string argList, String codeFileName, int codeLineNumber, int codeColumnNumber, string methodName)
         {
             String ss1 = "Call " + methodName + " --> " + parentTypeName + "." + parentMethodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
-            File.AppendAllText(fileName, ss1);
+            lock (funcList)
+            {
+                File.AppendAllText(fileName, ss1);
+            }
             string ss = string.Format("1|{0}|{1}|{2}|{3}|{4}.{5}({6})", methodName, codeFileName, codeLineNumber, codeColumnNumber, parentTypeName, parentMethodName, argList);
             CallIPCFunc(fileName, ss);
         }
@@ -695,15 +720,16 @@ namespace TraceLogger
         {
             SqlCommand t = (SqlCommand)obj;
             string cmdStr = t.CommandText;
-            foreach (SqlParameter para in t.Parameters)
+            // Longer names go first, so "@p10" is not taken for "@p1" followed by "0".
+            foreach (SqlParameter para in t.Parameters.Cast<SqlParameter>().OrderByDescending(p => p.ParameterName.Length))
             {
                 switch (para.SqlDbType)
                 {
                     case SqlDbType.Bit:
-                        Boolean boolValue = (Boolean)para.Value;
-                        // Bit values are written as 1 or 0; a DBNull value would throw on the
-                        // cast.
-                        cmdStr = cmdStr.Replace(para.ParameterName, string.Format("{0}", ( ((bool)para.Value) ? 1 : 0)));
+                        // Bit values are written as 1 or 0; a DBNull value is written as the other
+                        // types write it.
+                        object bitValue = (para.Value is Boolean) ? (object)(((Boolean)para.Value) ? 1 : 0) : para.Value;
+                        cmdStr = cmdStr.Replace(para.ParameterName, string.Format("{0}", bitValue));
                         break;
                     case SqlDbType.Int:
                         cmdStr = cmdStr.Replace(para.ParameterName, string.Format("{0}", para.Value));
@@ -726,7 +752,7 @@ namespace TraceLogger
             System.Array arr = (System.Array)obj;
             foreach (Object eobj in arr)
             {
-                str = str + eobj.ToString() + "," ;
+                str = str + ConvertObjectToString(eobj) + "," ;
             }
             return str;
         }
@@ -739,9 +765,8 @@ namespace TraceLogger
                 return "null";
             }
 
-            // Matches on the exact runtime type name. Real arrays report names like
-            // "System.Int32[]", so they fall to ToString.
-            switch (obj.GetType().FullName)
+            // Matches on the exact runtime type name; every array is taken as "System.Array".
+            switch (obj is System.Array ? "System.Array" : obj.GetType().FullName)
             {
                 case "System.Data.SqlClient.SqlCommand":
                     str = SqlCommandToString(obj);
@@ -862,6 +887,11 @@ namespace TraceLogger
                         }
                         if (logPathRead == true && logEnableRead == true) break;
                     }
+                }
+                catch (Exception e)
+                {
+                    // A broken file leaves what was read before the fault.
+                    Trace.WriteLine("TraceLogger => Exception while reading " + configFile + " " + e.Message);
                 }
                 finally
                 {

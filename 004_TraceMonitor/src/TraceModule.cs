@@ -28,6 +28,8 @@ public class TraceModule : IHttpModule
     string _logTracePath;
     string _logMontiorPath;
     string _prodName;
+    // Every instance of the module in the process writes the one monitor log.
+    static readonly object _monitorLock = new object();
 
     // Constructor
     public TraceModule()
@@ -49,7 +51,10 @@ public class TraceModule : IHttpModule
         _logTracePath = appSettings["TraceLogPath"].Trim();
         _logMontiorPath = appSettings["MonitorLogPath"].Trim();
 
-        File.WriteAllText(_logMontiorPath, "Trace Monitoring started..\r\n");
+        lock (_monitorLock)
+        {
+            File.AppendAllText(_logMontiorPath, "Trace Monitoring started..\r\n");
+        }
         Trace.WriteLine(string.Format("TraceLog path: {0}", _logTracePath));
         Trace.WriteLine(string.Format("TraceMonitor path: {0}", _logMontiorPath));
 
@@ -72,9 +77,9 @@ public class TraceModule : IHttpModule
 
         ContextData reqData = new ContextData();
         reqData._threadId = Thread.CurrentThread.ManagedThreadId;
-        // Check if Traces is enabled in the request
+        // Check if Traces is enabled in the request; traces go only to clients on this machine
         string traceEnabled = request.Headers["Traces"];
-        if (traceEnabled != null && traceEnabled == "Yes")
+        if (traceEnabled != null && traceEnabled == "Yes" && request.IsLocal)
         {
             reqData._logTraceFilePath = string.Format("{0}\\{1}.{2}.log", _logTracePath, Convert.ToString(Process.GetCurrentProcess().Id), Convert.ToString(Thread.CurrentThread.ManagedThreadId));
             httpApp.Context.Items["ThreadId"] = reqData._threadId;
@@ -92,7 +97,7 @@ public class TraceModule : IHttpModule
                     Trace.WriteLine("Error while deleting file.\n" + ex.ToString());
                 }
             }
-            else
+            // The file is made anew with the request line, whether or not an old one was there.
             {
                 Trace.WriteLine(string.Format("Creating file {0}", reqData._logTraceFilePath));
                 try
@@ -132,7 +137,10 @@ public class TraceModule : IHttpModule
                 if (loaTracePathObj != null)
                 {
                     string logTraceFilePath = loaTracePathObj.ToString();
-                    AppendTraceInResponse(context.Request, context.Response, logTraceFilePath);
+                    lock (_monitorLock)
+                    {
+                        AppendTraceInResponse(context.Request, context.Response, logTraceFilePath);
+                    }
                 }
             }
         }
@@ -169,7 +177,7 @@ public class TraceModule : IHttpModule
             if (response != null)
             {
                 Trace.WriteLine(text);
-                byte[] bytes = Encoding.ASCII.GetBytes(text);
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
                 MemoryStream memstream = new MemoryStream();
                 GZipStream zipStream = new GZipStream(memstream, CompressionMode.Compress);
                 zipStream.Write(bytes, 0, bytes.Length);
@@ -195,7 +203,10 @@ public class TraceModule : IHttpModule
     /// </summary>
     public void Dispose()
     {
-        File.AppendAllText(_logMontiorPath, "TraceMonitor module exited..\r\n");
+        lock (_monitorLock)
+        {
+            File.AppendAllText(_logMontiorPath, "TraceMonitor module exited..\r\n");
+        }
         Trace.WriteLine("TraceMonitor module exited..");
     }
 }

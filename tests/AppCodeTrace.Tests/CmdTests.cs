@@ -43,6 +43,13 @@ namespace AppCodeTrace.Tests
             Assert.NotEqual(File.ReadAllBytes(app), File.ReadAllBytes(Path.Combine(configDir, "backup", "SampleApp.exe.bak")));
 
             Assert.Contains("is already patched", Patch(app, config));
+
+            // A configuration already beside the input stays as it is.
+            app = SampleCopy();
+            string beside = Path.Combine(Path.GetDirectoryName(app), "AppCodeTrace.config");
+            File.Copy(config, beside);
+            Assert.Contains(app + " patched successfully", Patch(app, beside));
+            Assert.Equal(File.ReadAllText(config), File.ReadAllText(beside));
         }
 
         [Fact]
@@ -55,11 +62,13 @@ namespace AppCodeTrace.Tests
 
             string log = Path.Combine(Path.GetDirectoryName(config), "logs", "SampleApp.exe.log");
             string[] lines = File.ReadAllLines(log);
-            Assert.Equal("   Entered;System.Void SampleApp.Program::Main(System.String[]);-?-?-;[System.String[]]", lines[0]);
+            Assert.Equal("   Entered;System.Void SampleApp.Program::Main(System.String[]);-?-?-", lines[0]);
             Assert.Contains("      Entered;System.Int32 SampleApp.Calculator::Add(System.Int32,System.Int32);-?-?-;[2,3]", lines);
             Assert.Contains("      Returned System.Int32 SampleApp.Calculator::Add(System.Int32,System.Int32);-?-?-", lines);
             Assert.Contains("   Called System.Int32 SampleApp.Calculator::Add(System.Int32,System.Int32);-?-?-", lines);
             Assert.Contains("      Entered;System.String SampleApp.Calculator::Greet(System.String);-?-?-;[world]", lines);
+            Assert.Contains("      Entered;T SampleApp.Program::Echo(T);-?-?-;[5]", lines);
+            Assert.Contains("      Returned System.Void SampleApp.Program::Check(System.Int32);-?-?-", lines);
             Assert.Equal("   Returned System.Void SampleApp.Program::Main(System.String[]);-?-?-", lines[lines.Length - 1]);
 
             // No receiver runs: the first send fails, is written once, and no later send is tried.
@@ -82,6 +91,7 @@ namespace AppCodeTrace.Tests
 
             string text = File.ReadAllText(manifest);
             Assert.Equal(1, text.Split(new[] { "Source=\"TraceLogger.dll\"" }, System.StringSplitOptions.None).Length - 1);
+            Assert.Contains("<AssemblyPart x:Name=\"TraceLogger\" Source=\"TraceLogger.dll\" />", text);
         }
 
         [Fact]

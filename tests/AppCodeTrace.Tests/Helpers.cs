@@ -51,17 +51,17 @@ namespace AppCodeTrace.Tests
         }
 
         /// <summary>
-        /// Runs a program under Mono with MONO_IOMAP=all and a TMPDIR of its own, so its TraceLogger
-        /// IPC port does not meet this process's; returns what it printed.
+        /// Runs a program under Mono with MONO_IOMAP=all and a TMPDIR of its own unless one is given;
+        /// returns what it printed.
         /// </summary>
-        public static string RunMono(string workDir, string exe, string args, string registry = null)
+        public static string RunMono(string workDir, string exe, string args, string registry = null, string tmp = null)
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
             info.WorkingDirectory = workDir;
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["TMPDIR"] = NewDir();
+            info.EnvironmentVariables["TMPDIR"] = tmp ?? NewDir();
             if (registry != null)
                 info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             using (Process proc = Process.Start(info))

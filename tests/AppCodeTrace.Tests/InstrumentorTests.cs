@@ -35,6 +35,16 @@ namespace AppCodeTrace.Tests
             return method.Body.Instructions.Any(i => i.Operand != null && i.Operand.ToString().Contains("TraceLogger::LogUserFnDetails"));
         }
 
+        static TraceInjectorCecil Injector(string config, string logger)
+        {
+            TraceInjectorCecil injector = new TraceInjectorCecil();
+            injector.BackupDirectoryPath = Path.Combine(Path.GetDirectoryName(config), "backup");
+            injector.LogFilePath = Path.Combine(NewDir(), "SampleApp.exe.log");
+            injector.TraceDllPath = logger;
+            injector.ConfigFilePath = config;
+            return injector;
+        }
+
         [Fact]
         public void J7_ExcludedClassesAndMethodsStayUntouched()
         {
@@ -42,11 +52,7 @@ namespace AppCodeTrace.Tests
             ExcludedAssembly excluded = new ExcludedAssembly();
             excluded.AddClass("Excluded");
             excluded.AddMethod("Greet");
-            TraceInjectorCecil injector = new TraceInjectorCecil();
-            injector.BackupDirectoryPath = Path.Combine(Path.GetDirectoryName(config), "backup");
-            injector.LogFilePath = Path.Combine(NewDir(), "SampleApp.exe.log");
-            injector.TraceDllPath = Path.Combine(OutDir, "TraceLogger.dll");
-            injector.ConfigFilePath = config;
+            TraceInjectorCecil injector = Injector(config, Path.Combine(OutDir, "TraceLogger.dll"));
             string result;
             Assert.True(injector.ProcessFile(app, ref excluded, out result), result);
 
@@ -59,6 +65,39 @@ namespace AppCodeTrace.Tests
             StringWriter text = new StringWriter();
             excluded.DumpXML(new XmlTextWriter(text), "\t\t");
             Assert.Equal("\t<excludeCalls>\r\n\t\t<pattern><![CDATA[Greet]]></pattern>\r\n\t</excludeCalls>\r\n", text.ToString());
+        }
+
+        [Fact]
+        public void FailedPatchLeavesTheInputAsItWas()
+        {
+            // TraceLogger.dll under another name, without its overloads for more than one argument.
+            AssemblyDefinition shortLogger = AssemblyDefinition.ReadAssembly(Path.Combine(OutDir, "TraceLogger.dll"));
+            shortLogger.Name.Name = "ShortLogger";
+            TypeDefinition loggerType = shortLogger.MainModule.GetType("TraceLogger.TraceLogger");
+            foreach (MethodDefinition method in loggerType.Methods.Where(m => m.Name == "LogUserFnDetails" && m.Parameters.Count > 5).ToList())
+                loggerType.Methods.Remove(method);
+            string logger = Path.Combine(NewDir(), "TraceLogger.dll");
+            shortLogger.Write(logger);
+
+            string app = SampleCopy();
+            byte[] original = File.ReadAllBytes(app);
+            TraceInjectorCecil injector = Injector(WriteConfig("1"), logger);
+            ExcludedAssembly excluded = new ExcludedAssembly();
+            string result;
+
+            // Calculator.Add takes two arguments: nothing is written, though later classes patch.
+            Assert.False(injector.ProcessFile(app, ref excluded, out result));
+            Assert.Equal(original, File.ReadAllBytes(app));
+
+            AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(app);
+            MethodDefinition add = assembly.MainModule.GetType("SampleApp.Calculator").Methods.First(m => m.Name == "Add");
+            int count = add.Body.Instructions.Count;
+            Assert.False(injector.InstrumentMethod(assembly, add, System.Reflection.Assembly.LoadFrom(logger).GetType("TraceLogger.TraceLogger"), out result));
+            Assert.Equal(count, add.Body.Instructions.Count);
+
+            injector.ConfigFilePath = null;
+            Assert.False(injector.ProcessFile(app, ref excluded, out result));
+            Assert.Contains("configuration", result);
         }
 
         [Fact]

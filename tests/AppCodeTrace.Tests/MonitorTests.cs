@@ -48,19 +48,21 @@ namespace AppCodeTrace.Tests
         }
 
         /// <summary>The X-Traces header decoded, or null when the answer has none.</summary>
-        static string Request(string url, bool traces)
+        static string Request(string url, bool traces, string from = null)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Proxy = null;
             if (traces)
                 request.Headers["Traces"] = "Yes";
+            if (from != null)
+                request.Headers["X-Forwarded-For"] = from;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
                 string header = response.Headers["X-Traces"];
                 if (header == null)
                     return null;
                 using (GZipStream zip = new GZipStream(new MemoryStream(Convert.FromBase64String(header)), CompressionMode.Decompress))
-                    return new StreamReader(zip, Encoding.ASCII).ReadToEnd();
+                    return new StreamReader(zip, Encoding.UTF8).ReadToEnd();
             }
         }
 
@@ -76,7 +78,9 @@ namespace AppCodeTrace.Tests
             CopySite(example, "Default.aspx", site);
             CopySite(example, "web.config", site, "/tmp/TraceMonitorSite", work);
             CopySite(example, "AppCodeTrace.config", site, "/tmp/TraceMonitorSite", work);
-            CopySite(example, "nginx.conf", site, "8080", web, "9000", fastcgi);
+            // The test's nginx takes a client address from X-Forwarded-For, as behind a proxy.
+            CopySite(example, "nginx.conf", site, "8080", web, "9000", fastcgi,
+                "location / {", "set_real_ip_from 127.0.0.1; real_ip_header X-Forwarded-For; location / {");
             Assert.Contains("patched successfully", RunTool("-input " + site + "/bin/TraceSite.dll -config " + site + "/AppCodeTrace.config"));
 
             string tmp = NewDir();
@@ -106,11 +110,14 @@ namespace AppCodeTrace.Tests
                 Assert.StartsWith("Trace for request: " + url + "two\n", second);
                 Assert.Contains(";[two]\r\n", second);
                 Assert.DoesNotContain("[one]", second);
+                // Traces go only to clients on this machine.
+                Assert.Null(Request(url + "far", true, "203.0.113.9"));
 
                 string monitor = File.ReadAllText(Path.Combine(work, "monitor.log"));
                 Assert.Contains("GET " + url + "one\r\nReferer: \r\nForm Parameters: \r\nResponse Code: 200\r\nTraces: \r\n" + first, monitor);
                 Assert.Contains("GET " + url + "two", monitor);
                 Assert.DoesNotContain("plain", monitor);
+                Assert.DoesNotContain("far", monitor);
                 Assert.False(File.Exists(Path.Combine(OutDir, "logs", "TraceSite.dll.log")));
             }
             finally

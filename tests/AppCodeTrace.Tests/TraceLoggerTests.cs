@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -22,7 +24,7 @@ namespace AppCodeTrace.Tests
         public ServerFixture()
         {
             Message = TraceLoggerServer.Start();
-            Message.OnMessageReceived += message => Received.Add(message);
+            Message.OnMessageReceived += message => { lock (Received) Received.Add(message); };
         }
 
         public void Dispose()
@@ -113,6 +115,51 @@ namespace AppCodeTrace.Tests
         }
 
         [Fact]
+        public void ThreadsLoggingAtOnceKeepTheDepth()
+        {
+            List<Exception> errors = new List<Exception>();
+            Thread[] threads = new Thread[4];
+            for (int t = 0; t < threads.Length; t++)
+            {
+                string name = "T" + t;
+                threads[t] = new Thread(() =>
+                {
+                    try
+                    {
+                        for (int i = 0; i < 300; i++)
+                        {
+                            Logger.LogUserFnDetails(file, "Entered", name, "");
+                            Logger.LogUserFnDetails(file, "Returned", name, "");
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        lock (errors) errors.Add(e);
+                    }
+                });
+                threads[t].Start();
+            }
+            foreach (Thread thread in threads)
+                thread.Join();
+            Assert.Empty(errors);
+
+            Logger.LogUserFnDetails(file, "Entered", "After", "");
+            Logger.LogUserFnDetails(file, "Returned", "After", "");
+            Assert.Equal("   Entered;After", File.ReadAllLines(file)[threads.Length * 600]);
+        }
+
+        [Fact]
+        public void SqlCommandArgumentShowsItsValues()
+        {
+            SqlCommand command = new SqlCommand("UPDATE t SET a = @a WHERE b = @b");
+            command.Parameters.Add("@a", SqlDbType.Bit).Value = DBNull.Value;
+            command.Parameters.Add("@b", SqlDbType.Bit).Value = true;
+            Logger.LogUserFnDetails(file, "Entered", "Save", "", command);
+            Logger.LogUserFnDetails(file, "Returned", "Save", "");
+            Assert.Equal("   Entered;Save;[UPDATE t SET a =  WHERE b = 1]", File.ReadAllLines(file)[0]);
+        }
+
+        [Fact]
         public void PerThreadFileReplacesTheCallersFile()
         {
             string dir = NewDir();
@@ -140,12 +187,18 @@ namespace AppCodeTrace.Tests
             RunMono(Path.GetDirectoryName(app), app, "");
             Assert.False(File.Exists(log));
 
+            // A broken configuration beside the logger, and another process's TraceLogger with
+            // the same TMPDIR (this one's), leave the program running.
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(app), "AppCodeTrace.config"), "<AppCodeTrace><logPath>");
+            Assert.Equal("5\nHello world\nskipped\n", RunMono(Path.GetDirectoryName(app), app, "", null, Path.GetTempPath()));
+            Assert.False(File.Exists(log));
+
             string registry = NewDir(), key = Path.Combine(registry, "LocalMachine", "software", "appcodetrace");
             Directory.CreateDirectory(key);
             File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"defaultConfig\" type=\"string\">"
                 + WriteConfig("1", NewDir()) + "</value></values>");
             RunMono(Path.GetDirectoryName(app), app, "", registry);
-            Assert.Contains("   Entered;System.Void SampleApp.Program::Main(System.String[]);-?-?-;[System.String[]]", File.ReadAllLines(log));
+            Assert.Contains("   Entered;System.Void SampleApp.Program::Main(System.String[]);-?-?-", File.ReadAllLines(log));
         }
     }
 }

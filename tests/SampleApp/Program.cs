@@ -31,6 +31,21 @@ namespace SampleApp
             Console.WriteLine(calc.Add(2, 3));
             Console.WriteLine(calc.Greet("world"));
             new Excluded().Skip();
+            Check(Echo(5));
+        }
+
+        // A generic parameter that takes a value type.
+        public static T Echo<T>(T value)
+        {
+            return value;
+        }
+
+        // The early return branches to the method's one ret.
+        public static void Check(int sum)
+        {
+            if (sum > 0)
+                return;
+            Console.WriteLine(sum);
         }
     }
 }

@@ -184,7 +184,7 @@ namespace Instrumentor.Lib
 
         /// <summary>
         /// Opening ReadWrite with FileShare.None fails with IOException while any other handle is
-        /// open, which is read as locked; other exceptions propagate.
+        /// open, which is read as locked; a missing file and other exceptions propagate.
         /// </summary>
         public static bool IsFileLocked(string inputfile)
         {
@@ -197,7 +197,7 @@ namespace Instrumentor.Lib
             {
                 stream = file.Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             }
-            catch (IOException)
+            catch (IOException ex) when (!(ex is FileNotFoundException) && !(ex is DirectoryNotFoundException))
             {
                 //0x20 The process cannot access the file '<filename>' because it is being used by another process.
                 //0x21 The process cannot access the file '<filename>' because another process has locked a portion of the file

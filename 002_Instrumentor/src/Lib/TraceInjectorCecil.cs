@@ -154,8 +154,18 @@ namespace Instrumentor.Lib
                 }
             }
 
-            //copy TraceLogger executable configuration
-            File.Copy(ConfigFilePath, directory + @"\" + Path.GetFileName(ConfigFilePath), true);
+            //copy TraceLogger executable configuration, unless it already sits beside the binary
+            try
+            {
+                if (directory != Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)))
+                    File.Copy(ConfigFilePath, directory + @"\" + Path.GetFileName(ConfigFilePath), true);
+            }
+            catch (Exception ex)
+            {
+                errorMessage = string.Format("Failed to copy TraceLogger configuration, error: {0}", ex.Message);
+                PostStatusMessage(errorMessage);
+                return false;
+            }
 
             // Reading symbols is optional: without a matching .pdb, sequence points are null and
             // locations are logged as "-?-?-".
@@ -305,12 +315,12 @@ namespace Instrumentor.Lib
                         if (method.Body == null || method.Body.Instructions.Count == 0)
                             continue;
 
-                        // Stops at the first failing method; bRet then stays false and nothing is
-                        // written, leaving the file on disk untouched.
+                        // Stops at the first failing method with its error; nothing is written,
+                        // leaving the file on disk untouched.
                         bRet = InstrumentMethod(assembly, method, typeTraceLogger, out errorMessage);
                         if (bRet == false)
                         {
-                            break;
+                            return false;
                         }
                     }
                 }
@@ -419,6 +429,22 @@ namespace Instrumentor.Lib
                         origInstruction.SequencePoint.StartLine + "?" +
                         origInstruction.SequencePoint.StartColumn;
                 }
+                if (NoOfParams > 12)
+                    NoOfParams = 12;
+
+                //Call LogUserFnDetails (depends on the number of arguments)
+                Type[] argTypes = GetLogFunctionArguments(NoOfParams);
+                MethodInfo loggerFuntion = typeTraceLogger.GetMethod("LogUserFnDetails",
+                    argTypes);
+                // Null when the logger has no overload with this many object parameters; the
+                // method is left as it was and the whole file unpatched.
+                if (loggerFuntion == null)
+                {
+                    errorMessage = "Number of methods are more than available in TraceLogger for " + methodDefinition.Name;
+                    Trace.WriteLine(errorMessage);
+                    return false;
+                }
+
                 //4 standard parameters
 
                 IL.InsertBefore(origInstruction, IL.Create(OpCodes.Ldstr, LogFilePath));
@@ -426,9 +452,6 @@ namespace Instrumentor.Lib
                 IL.InsertBefore(origInstruction, IL.Create(OpCodes.Ldstr,
                     methodDefinition.FullName));
                 IL.InsertBefore(origInstruction, IL.Create(OpCodes.Ldstr, filename));
-
-                if (NoOfParams > 12)
-                    NoOfParams = 12;
 
                 UInt16 paramCount = 0;
                 for (int i = 0; i < NoOfParams; i++)
@@ -477,28 +500,16 @@ namespace Instrumentor.Lib
                         bBox = true;
                     }
 
-                    // Value types must be boxed to pass as object; reference types are passed as
-                    // they are.
-                    if (bBox && methodDefinition.Parameters[i].ParameterType.IsValueType)
+                    // Value types and generic parameters (which may stand for one) must be boxed to
+                    // pass as object; reference types are passed as they are.
+                    if (bBox && (methodDefinition.Parameters[i].ParameterType.IsValueType
+                        || methodDefinition.Parameters[i].ParameterType.IsGenericParameter))
                     {
                         Trace.WriteLine("ParameterType is ValueType");
                         IL.InsertBefore(origInstruction, IL.Create(OpCodes.Box, param.ParameterType));
                     }
                     paramCount += 1;
 
-                }
-
-                //Call LogUserFnDetails (depends on the number of arguments)
-                Type[] argTypes = GetLogFunctionArguments(paramCount);
-                MethodInfo loggerFuntion = typeTraceLogger.GetMethod("LogUserFnDetails",
-                    argTypes);
-                // Null when the logger has no overload with this many object parameters; the whole
-                // file is then left unpatched.
-                if (loggerFuntion == null)
-                {
-                    errorMessage = "Number of methods are more than available in TraceLogger for " + methodDefinition.Name;
-                    Trace.WriteLine(errorMessage);
-                    return false;
                 }
 
                 Instruction callInstruction = IL.Create(OpCodes.Call,
@@ -534,10 +545,15 @@ namespace Instrumentor.Lib
                         filename = "-?-?-";
                     }
 
-                    IL.InsertBefore(ret, IL.Create(OpCodes.Ldstr, LogFilePath));
-                    IL.InsertBefore(ret, IL.Create(OpCodes.Ldstr, "Returned"));
-                    IL.InsertBefore(ret, IL.Create(OpCodes.Ldstr, methodDefinition.FullName));
-                    IL.InsertBefore(ret, IL.Create(OpCodes.Ldstr, filename));
+                    // The ret itself becomes the first logging instruction, so branches and
+                    // handler ends that target it run the exit logging too; a new ret follows.
+                    Instruction newRet = IL.Create(OpCodes.Ret);
+                    IL.InsertAfter(ret, newRet);
+                    ret.OpCode = OpCodes.Ldstr;
+                    ret.Operand = LogFilePath;
+                    IL.InsertBefore(newRet, IL.Create(OpCodes.Ldstr, "Returned"));
+                    IL.InsertBefore(newRet, IL.Create(OpCodes.Ldstr, methodDefinition.FullName));
+                    IL.InsertBefore(newRet, IL.Create(OpCodes.Ldstr, filename));
                     Instruction exitLog = IL.Create(OpCodes.Call,
                         methodDefinition.Module.Import(
                         typeTraceLogger.GetMethod("LogUserFnDetails",
@@ -546,7 +562,7 @@ namespace Instrumentor.Lib
 
                     // Inserting before ret keeps the return value on the stack below the four
                     // strings, which the void call consumes.
-                    IL.InsertBefore(ret, exitLog);
+                    IL.InsertBefore(newRet, exitLog);
                 }
 
 
