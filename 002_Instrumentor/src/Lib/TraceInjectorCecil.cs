@@ -453,7 +453,6 @@ namespace Instrumentor.Lib
                     methodDefinition.FullName));
                 IL.InsertBefore(origInstruction, IL.Create(OpCodes.Ldstr, filename));
 
-                UInt16 paramCount = 0;
                 for (int i = 0; i < NoOfParams; i++)
                 {
                     ParameterDefinition param = methodDefinition.Parameters[i];
@@ -508,7 +507,6 @@ namespace Instrumentor.Lib
                         Trace.WriteLine("ParameterType is ValueType");
                         IL.InsertBefore(origInstruction, IL.Create(OpCodes.Box, param.ParameterType));
                     }
-                    paramCount += 1;
 
                 }
 
