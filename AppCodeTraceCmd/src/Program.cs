@@ -10,7 +10,7 @@ namespace AppCodeTraceCmd
     class Program
     {
         private string _configFile, _inputFile;
-        private bool _readwriteFlag = false, _sliverlightFlag=false;
+        private bool _readwriteFlag = false, _silverlightFlag=false;
 
         public string ConfigFile
         {
@@ -30,17 +30,17 @@ namespace AppCodeTraceCmd
             set { _readwriteFlag = value; }
         }
 
-        public bool SliverlightFlag
+        public bool SilverlightFlag
         {
-            get { return _sliverlightFlag; }
-            set { _sliverlightFlag = value; }
+            get { return _silverlightFlag; }
+            set { _silverlightFlag = value; }
         }
 
         public Program() {
             InputFile    = null;
             ConfigFile   = "AppCodeTrace.config";
             _readwriteFlag   = false;
-            _sliverlightFlag = false;
+            _silverlightFlag = false;
         }
 
         public bool ParseArguments(string[] args)
@@ -86,7 +86,7 @@ namespace AppCodeTraceCmd
                     // overrides this path.
                     ConfigFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)
                         + "\\silverlight\\AppCodeTrace.Config";
-                    SliverlightFlag = true;
+                    SilverlightFlag = true;
                     
                 }
                 else if (args[i] == "-rw")
@@ -196,7 +196,7 @@ namespace AppCodeTraceCmd
             {
                 logMessage(prog.InputFile + " patched successfully");
 
-                if (prog.SliverlightFlag == true)
+                if (prog.SilverlightFlag == true)
                 {
                     // The manifest is expected to sit beside the patched assembly; if it is
                     // absent, the manifest step is skipped without a message.
@@ -229,8 +229,8 @@ namespace AppCodeTraceCmd
                 doc.Load(appmanifestpath);
                 XmlNodeList nodes = doc.GetElementsByTagName("AssemblyPart");
                 XmlNodeList deploynodes = doc.GetElementsByTagName("Deployment.Parts");
-                bool flag = false;
-                bool flag2 = false;
+                bool alreadyListed = false;
+                bool manifestChanged = false;
 
                 // Nothing changes unless the manifest already has a Deployment.Parts element and
                 // at least one AssemblyPart.
@@ -246,12 +246,12 @@ namespace AppCodeTraceCmd
                         if ( (xname == "tracelogger") ||
                             (source == "tracelogger") )
                         {
-                            flag = true;
+                            alreadyListed = true;
                             break;
                         }
                     }
 
-                    if (flag == false)
+                    if (alreadyListed == false)
                     {
                         // The new element uses the deployment namespace, matching the existing
                         // parts; its x:Name is XAML's, as theirs is.
@@ -267,12 +267,12 @@ namespace AppCodeTraceCmd
 
                         // The part is added only to the first Deployment.Parts element.
                         deploynodes[0].AppendChild(node);
-                        flag2 = true;
+                        manifestChanged = true;
                     }
                 }
 
                 // Saving only after an insert leaves an already registered manifest untouched.
-                if (flag2 == true)
+                if (manifestChanged == true)
                 {
                     doc.Save(appmanifestpath);
                 }

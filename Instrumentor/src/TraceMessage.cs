@@ -90,9 +90,9 @@ namespace Instrumentor
 			{
 				_message = value;
 				// Throws on a null value; the constructor passes its argument straight here.
-				string[] Messages = value.Split(new char[]{'|'},System.StringSplitOptions.RemoveEmptyEntries);
+				string[] fields = value.Split(new char[]{'|'},System.StringSplitOptions.RemoveEmptyEntries);
 				int i=0;
-				foreach (string word in Messages)
+				foreach (string word in fields)
 				{
 					switch (i)
 					{

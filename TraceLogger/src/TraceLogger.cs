@@ -553,7 +553,7 @@ namespace TraceLogger
         /// </summary>
         public static void LogUserFnDetailsEmpty(String fileName, String typeName, string methodName, string argList, String codeFileName, int codeLineNumber, int codeColumnNumber, string extraArg)
         {
-            String ss1 = getTabs(tabCount) + "Start " + typeName + "." + methodName + "(" + argList + "); " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
+            String logLine = getTabs(tabCount) + "Start " + typeName + "." + methodName + "(" + argList + "); " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
             lock (funcList)
             {
                 FuncData data = new FuncData(typeName + "." + methodName, tabCount);
@@ -578,12 +578,12 @@ namespace TraceLogger
                     tabVal = funcList[index].tabValue;
                 }
                 tabVal++;
-                String ss1 = getTabs(tabVal) + "Call " + methodName + " <-- " + parentTypeName + "." + parentMethodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
-                File.AppendAllText(fileName, ss1);
+                String logLine = getTabs(tabVal) + "Call " + methodName + " <-- " + parentTypeName + "." + parentMethodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
+                File.AppendAllText(fileName, logLine);
             }
 
-            string ss = string.Format("1|{0}|{1}|{2}|{3}|{4}.{5}({6})", methodName, codeFileName, codeLineNumber, codeColumnNumber, parentTypeName, parentMethodName, argList );
-            CallIPCFunc(fileName, ss);
+            string ipcMessage = string.Format("1|{0}|{1}|{2}|{3}|{4}.{5}({6})", methodName, codeFileName, codeLineNumber, codeColumnNumber, parentTypeName, parentMethodName, argList );
+            CallIPCFunc(fileName, ipcMessage);
 
         }
 
@@ -599,8 +599,8 @@ namespace TraceLogger
                     tabVal = funcList[index].tabValue;
                 }
                 tabVal++;
-                string ss1 = getTabs(tabVal) + "Call " + methodName + "[" + parentTypeName + "." + parentMethodName + "(" + argList + ")]; " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
-                File.AppendAllText(fileName, ss1);
+                string logLine = getTabs(tabVal) + "Call " + methodName + "[" + parentTypeName + "." + parentMethodName + "(" + argList + ")]; " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
+                File.AppendAllText(fileName, logLine);
             }
 
         }
@@ -621,7 +621,7 @@ namespace TraceLogger
                 }
             }
             tabVal++;
-            String ss1 = getTabs(tabVal) + "Call " + methodName + "[" + parentTypeName + "." + parentMethodName + "(" + argList + ")]; " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
+            String logLine = getTabs(tabVal) + "Call " + methodName + "[" + parentTypeName + "." + parentMethodName + "(" + argList + ")]; " + codeFileName + "; " + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
 
         }
 
@@ -630,25 +630,25 @@ namespace TraceLogger
         /// </summary>
         public static void LogUserFnDetailsByIPC(String fileName, String typeName, string methodName, string argList, String codeFileName, int codeLineNumber, int codeColumnNumber, string extraArg)
         {
-            string ss1 = "Start " + typeName + "." + methodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
+            string logLine = "Start " + typeName + "." + methodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
             lock (funcList)
             {
-                File.AppendAllText(fileName, ss1);
+                File.AppendAllText(fileName, logLine);
             }
 
-            string ss = string.Format("0|{0}.{1}({2})|{3}|{4}|{5}|-", typeName, methodName, argList, codeFileName, codeLineNumber, codeColumnNumber );
-            CallIPCFunc(fileName, ss);
+            string ipcMessage = string.Format("0|{0}.{1}({2})|{3}|{4}|{5}|-", typeName, methodName, argList, codeFileName, codeLineNumber, codeColumnNumber );
+            CallIPCFunc(fileName, ipcMessage);
         }
 
         public static void LogSysFnDetailsByIPC(String fileName, String parentTypeName, string parentMethodName, string argList, String codeFileName, int codeLineNumber, int codeColumnNumber, string methodName)
         {
-            String ss1 = "Call " + methodName + " --> " + parentTypeName + "." + parentMethodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
+            String logLine = "Call " + methodName + " --> " + parentTypeName + "." + parentMethodName + "(" + argList + ") - " + codeFileName + "-" + codeLineNumber.ToString() + ":" + codeColumnNumber.ToString() + "\r\n";
             lock (funcList)
             {
-                File.AppendAllText(fileName, ss1);
+                File.AppendAllText(fileName, logLine);
             }
-            string ss = string.Format("1|{0}|{1}|{2}|{3}|{4}.{5}({6})", methodName, codeFileName, codeLineNumber, codeColumnNumber, parentTypeName, parentMethodName, argList);
-            CallIPCFunc(fileName, ss);
+            string ipcMessage = string.Format("1|{0}|{1}|{2}|{3}|{4}.{5}({6})", methodName, codeFileName, codeLineNumber, codeColumnNumber, parentTypeName, parentMethodName, argList);
+            CallIPCFunc(fileName, ipcMessage);
         }
 
         /// <summary>
@@ -718,10 +718,10 @@ namespace TraceLogger
         }
         private static string SqlCommandToString(object obj)
         {
-            SqlCommand t = (SqlCommand)obj;
-            string cmdStr = t.CommandText;
+            SqlCommand command = (SqlCommand)obj;
+            string cmdStr = command.CommandText;
             // Longer names go first, so "@p10" is not taken for "@p1" followed by "0".
-            foreach (SqlParameter para in t.Parameters.Cast<SqlParameter>().OrderByDescending(p => p.ParameterName.Length))
+            foreach (SqlParameter para in command.Parameters.Cast<SqlParameter>().OrderByDescending(p => p.ParameterName.Length))
             {
                 switch (para.SqlDbType)
                 {
@@ -750,9 +750,9 @@ namespace TraceLogger
         {
             string str = "";
             System.Array arr = (System.Array)obj;
-            foreach (Object eobj in arr)
+            foreach (Object element in arr)
             {
-                str = str + ConvertObjectToString(eobj) + "," ;
+                str = str + ConvertObjectToString(element) + "," ;
             }
             return str;
         }
@@ -835,11 +835,11 @@ namespace TraceLogger
         /// </summary>
         private static string ReadConfiguration(string configFile)
         {
-            FileInfo FI = new FileInfo(configFile);
-            if (FI.Exists == true)
+            FileInfo fileInfo = new FileInfo(configFile);
+            if (fileInfo.Exists == true)
             {
                 XmlTextReader reader = null;
-                String tmpStr = string.Empty;
+                String elementName = string.Empty;
                 bool logPathRead = false;
                 bool logEnableRead = false;
                 try
@@ -854,18 +854,18 @@ namespace TraceLogger
                         {
 
                             case XmlNodeType.Element: // The node is an element.
-                                tmpStr = reader.Name;
+                                elementName = reader.Name;
                                 break;
 
                             case XmlNodeType.Text:
-                                // tmpStr holds the most recent element name, so text is assigned
+                                // elementName holds the most recent element name, so text is assigned
                                 // to the innermost element opened before it.
-                                if (tmpStr == "logPath")
+                                if (elementName == "logPath")
                                 {
                                     _logPath = reader.Value;
                                     logPathRead = true;
                                 }
-                                else if (tmpStr == "loggingEnable")
+                                else if (elementName == "loggingEnable")
                                 {
                                     logEnableRead = true;
                                     // Only the exact text "1" enables logging.

@@ -26,7 +26,7 @@ public class TraceModule : IHttpModule
 
     private HttpApplication httpApp;
     string _logTracePath;
-    string _logMontiorPath;
+    string _logMonitorPath;
     string _prodName;
     // Every instance of the module in the process writes the one monitor log.
     static readonly object _monitorLock = new object();
@@ -35,7 +35,7 @@ public class TraceModule : IHttpModule
     public TraceModule()
 	{
         _logTracePath = string.Empty;
-        _logMontiorPath = string.Empty;
+        _logMonitorPath = string.Empty;
 	}
 
     /// <summary>
@@ -49,14 +49,14 @@ public class TraceModule : IHttpModule
         
         NameValueCollection appSettings = ConfigurationSettings.AppSettings;
         _logTracePath = appSettings["TraceLogPath"].Trim();
-        _logMontiorPath = appSettings["MonitorLogPath"].Trim();
+        _logMonitorPath = appSettings["MonitorLogPath"].Trim();
 
         lock (_monitorLock)
         {
-            File.AppendAllText(_logMontiorPath, "Trace Monitoring started..\r\n");
+            File.AppendAllText(_logMonitorPath, "Trace Monitoring started..\r\n");
         }
         Trace.WriteLine(string.Format("TraceLog path: {0}", _logTracePath));
-        Trace.WriteLine(string.Format("TraceMonitor path: {0}", _logMontiorPath));
+        Trace.WriteLine(string.Format("TraceMonitor path: {0}", _logMonitorPath));
 
         httpApp.BeginRequest += new EventHandler(OnBeginRequest);
         httpApp.PreSendRequestContent += new EventHandler(OnPreSendRequestContent);
@@ -133,10 +133,10 @@ public class TraceModule : IHttpModule
             HttpContext context = httpApp.Context;
             if (context != null)
             {
-                object loaTracePathObj = context.Items["LogTracePath"];
-                if (loaTracePathObj != null)
+                object logTracePathObj = context.Items["LogTracePath"];
+                if (logTracePathObj != null)
                 {
-                    string logTraceFilePath = loaTracePathObj.ToString();
+                    string logTraceFilePath = logTracePathObj.ToString();
                     lock (_monitorLock)
                     {
                         AppendTraceInResponse(context.Request, context.Response, logTraceFilePath);
@@ -157,20 +157,20 @@ public class TraceModule : IHttpModule
         // Monitor this request
         try
         {
-            File.AppendAllText(_logMontiorPath, "***********************************\r\n");
+            File.AppendAllText(_logMonitorPath, "***********************************\r\n");
 
-            File.AppendAllText(_logMontiorPath, "Request: \r\n");
+            File.AppendAllText(_logMonitorPath, "Request: \r\n");
 
-            File.AppendAllText(_logMontiorPath, request.HttpMethod + " " + request.Url.ToString() + "\r\n");
+            File.AppendAllText(_logMonitorPath, request.HttpMethod + " " + request.Url.ToString() + "\r\n");
             // Request referrer
-            File.AppendAllText(_logMontiorPath, "Referer: " + request.UrlReferrer + "\r\n");
+            File.AppendAllText(_logMonitorPath, "Referer: " + request.UrlReferrer + "\r\n");
             // Request parameters
-            File.AppendAllText(_logMontiorPath, "Form Parameters: " + request.Form.ToString() + "\r\n");
+            File.AppendAllText(_logMonitorPath, "Form Parameters: " + request.Form.ToString() + "\r\n");
 
             // Response info
-            File.AppendAllText(_logMontiorPath, "Response Code: " + response.StatusCode.ToString() + "\r\n");
+            File.AppendAllText(_logMonitorPath, "Response Code: " + response.StatusCode.ToString() + "\r\n");
             
-            File.AppendAllText(_logMontiorPath, "Traces: \r\n");
+            File.AppendAllText(_logMonitorPath, "Traces: \r\n");
 
             // Read the file
             string text = File.ReadAllText(logTraceFilePath);
@@ -189,9 +189,9 @@ public class TraceModule : IHttpModule
                 zipStream.Dispose();
                 memstream.Dispose();
             }
-            File.AppendAllText(_logMontiorPath, text + "\r\n");
+            File.AppendAllText(_logMonitorPath, text + "\r\n");
             File.Delete(logTraceFilePath);
-            File.AppendAllText(_logMontiorPath, "***********************************\r\n");
+            File.AppendAllText(_logMonitorPath, "***********************************\r\n");
         }
         catch (Exception ex)
         {
@@ -205,7 +205,7 @@ public class TraceModule : IHttpModule
     {
         lock (_monitorLock)
         {
-            File.AppendAllText(_logMontiorPath, "TraceMonitor module exited..\r\n");
+            File.AppendAllText(_logMonitorPath, "TraceMonitor module exited..\r\n");
         }
         Trace.WriteLine("TraceMonitor module exited..");
     }

@@ -66,21 +66,21 @@ namespace Instrumentor.Lib
                 // without a null check.
                 outputProcess = new StringBuilder("");
 
-                string strContents = string.Empty;
+                string arguments = string.Empty;
                 // A pid of -1 means no process filter, so every process holding a handle under
                 // dirPath is listed.
                 if (pid != -1)
                 {
-                    strContents = string.Format("-p {0} \"{1}\"", pid, dirPath);
+                    arguments = string.Format("-p {0} \"{1}\"", pid, dirPath);
                 }
                 else
                 {
-                    strContents = string.Format("\"{0}\"", dirPath);
+                    arguments = string.Format("\"{0}\"", dirPath);
                 }
 
                 Process procHandle = new Process();
                 procHandle.StartInfo.FileName = binPath;
-                procHandle.StartInfo.Arguments = strContents;
+                procHandle.StartInfo.Arguments = arguments;
                 procHandle.StartInfo.UseShellExecute = false;
                 procHandle.StartInfo.CreateNoWindow = true;
                 procHandle.StartInfo.RedirectStandardOutput = true;
@@ -93,10 +93,10 @@ namespace Instrumentor.Lib
                 procHandle.WaitForExit();
                 procHandle.Close();
 
-                string outputCreate = outputProcess.ToString();
+                string output = outputProcess.ToString();
                 outputProcess = null;
 
-                using (var sr = new StringReader(outputCreate))
+                using (var sr = new StringReader(output))
                 {
                     string pidDelimiter = "pid: ";
                     // reade all lines, and find the handle
@@ -166,21 +166,21 @@ namespace Instrumentor.Lib
             {
                 outputProcess = new StringBuilder("");
 
-                string strContents = string.Empty;
+                string arguments = string.Empty;
                 if (pid != -1)
                 {
                     // The -y flag is passed so closing does not wait on a confirmation prompt,
                     // since no input is redirected.
-                    strContents = string.Format("-p {0} -c {1} -y", pid, handle);
+                    arguments = string.Format("-p {0} -c {1} -y", pid, handle);
                 }
                 else
                 {
-                    strContents = string.Format("-c {0} -y", handle);
+                    arguments = string.Format("-c {0} -y", handle);
                 }
 
                 Process procHandle = new Process();
                 procHandle.StartInfo.FileName = binPath;
-                procHandle.StartInfo.Arguments = strContents;
+                procHandle.StartInfo.Arguments = arguments;
                 procHandle.StartInfo.UseShellExecute = false;
                 procHandle.StartInfo.CreateNoWindow = true;
                 procHandle.StartInfo.RedirectStandardOutput = true;
@@ -191,7 +191,7 @@ namespace Instrumentor.Lib
                 procHandle.WaitForExit();
                 procHandle.Close();
 
-                string outputCreate = outputProcess.ToString();
+                string output = outputProcess.ToString();
                 outputProcess = null;
                 // Returns true whenever the utility runs without an exception; its output is not
                 // checked, so true does not prove the handle closed.
@@ -217,11 +217,11 @@ namespace Instrumentor.Lib
                 StringList handles = new StringList();
                 if (getHandles(binPath, sitePath, ref handles, currentPID))
                 {
-                    foreach (string hand in handles.ToArray())
+                    foreach (string handle in handles.ToArray())
                     {
                         // The result of each close is ignored, so true only means handles were
                         // found.
-                        closeHandle(binPath, hand, currentPID);
+                        closeHandle(binPath, handle, currentPID);
                     }
                     return true;
                 }
@@ -240,7 +240,7 @@ namespace Instrumentor.Lib
                 // Passing -1 searches every process, not just this one.
                 if (getHandles(binPath, sitePath, ref handles, -1))
                 {
-                    foreach (string hand in handles.ToArray())
+                    foreach (string handle in handles.ToArray())
                     {
                         // The loop only tests whether any handle exists; null is returned when
                         // none are found or the search fails.

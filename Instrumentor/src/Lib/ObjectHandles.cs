@@ -67,15 +67,15 @@ namespace Instrumentor.Lib
 
                     // Native output is a ';'-separated list of entries whose text after the first
                     // ':' is taken as the handle path; entries without ':' are dropped.
-                    string[] lsofHandles = allHandles.Split(';');
+                    string[] entries = allHandles.Split(';');
                     Int32 idx = 0;
 
-                    foreach (string lsoff in lsofHandles)
+                    foreach (string entry in entries)
                     {
-                        idx = lsoff.IndexOf(":");
+                        idx = entry.IndexOf(":");
                         if (idx != -1)
                         {
-                            string sPath = lsoff.Substring(idx + 1).Trim();
+                            string sPath = entry.Substring(idx + 1).Trim();
                             handles.AddItem(sPath);
                         }
 

@@ -135,12 +135,12 @@ namespace Instrumentor.Lib
                 if (directory != Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location))
                 {
 
-                    string tracedllinputPath = directory + @"\TraceLogger.dll";
-                    if (!File.Exists(tracedllinputPath))
+                    string traceDllInputPath = directory + @"\TraceLogger.dll";
+                    if (!File.Exists(traceDllInputPath))
                     {
                         try
                         {
-                            File.Copy(TraceDllPath, tracedllinputPath, true);
+                            File.Copy(TraceDllPath, traceDllInputPath, true);
                         }
                         catch (Exception ex)
                         {
@@ -371,9 +371,9 @@ namespace Instrumentor.Lib
                 methodDefinition.Module.Import(
                 typeof(Console).GetMethod("WriteLine", new Type[] { typeof(string) })));
 
-            Instruction orginalFirstInstruction = methodDefinition.Body.Instructions[0];
-            IL.InsertBefore(orginalFirstInstruction, msgInstruction);
-            IL.InsertBefore(orginalFirstInstruction, logInstruction);
+            Instruction originalFirstInstruction = methodDefinition.Body.Instructions[0];
+            IL.InsertBefore(originalFirstInstruction, msgInstruction);
+            IL.InsertBefore(originalFirstInstruction, logInstruction);
 
             return true;
         }
@@ -434,11 +434,11 @@ namespace Instrumentor.Lib
 
                 //Call LogUserFnDetails (depends on the number of arguments)
                 Type[] argTypes = GetLogFunctionArguments(NoOfParams);
-                MethodInfo loggerFuntion = typeTraceLogger.GetMethod("LogUserFnDetails",
+                MethodInfo loggerFunction = typeTraceLogger.GetMethod("LogUserFnDetails",
                     argTypes);
                 // Null when the logger has no overload with this many object parameters; the
                 // method is left as it was and the whole file unpatched.
-                if (loggerFuntion == null)
+                if (loggerFunction == null)
                 {
                     errorMessage = "Number of methods are more than available in TraceLogger for " + methodDefinition.Name;
                     Trace.WriteLine(errorMessage);
@@ -511,26 +511,26 @@ namespace Instrumentor.Lib
                 }
 
                 Instruction callInstruction = IL.Create(OpCodes.Call,
-                    methodDefinition.Module.Import(loggerFuntion));
+                    methodDefinition.Module.Import(loggerFunction));
 
                 IL.InsertBefore(origInstruction, callInstruction);
                 //End of Entry log
 
                 //log exit details
-                List<Instruction> setRetInstructions = new List<Instruction>();
+                List<Instruction> retInstructions = new List<Instruction>();
                 //get list of RET instructions
                 foreach (var instr in IL.Body.Instructions)
                 {
                     if (instr.OpCode == OpCodes.Ret)
                     {
-                        setRetInstructions.Add(instr);
+                        retInstructions.Add(instr);
                     }
 
                 }
                 // Expanding short branch forms before inserting keeps branch offsets in range;
                 // OptimizeMacros shrinks them again after.
                 methodDefinition.Body.SimplifyMacros();
-                foreach (var ret in setRetInstructions)
+                foreach (var ret in retInstructions)
                 {
                     if (ret.SequencePoint != null)
                     {
@@ -569,7 +569,7 @@ namespace Instrumentor.Lib
 
                     ILProcessor IL1 = methodDefinition.Body.GetILProcessor();
                     {
-                        List<Instruction> logExitInstr = new List<Instruction>();
+                        List<Instruction> callInstructions = new List<Instruction>();
                         //get list of call instructions
                         foreach (var instr in IL1.Body.Instructions)
                         {
@@ -580,25 +580,25 @@ namespace Instrumentor.Lib
                             {
                                 if (instr.Operand.ToString().IndexOf("System.Void TraceLogger.TraceLogger") == -1)
                                 {
-                                    logExitInstr.Add(instr);
+                                    callInstructions.Add(instr);
                                 }
                             }
                         }
 
-                        foreach (var ex in logExitInstr)
+                        foreach (var call in callInstructions)
                         {
-                            if (ex.SequencePoint != null)
+                            if (call.SequencePoint != null)
                             {
-                                filename = ex.SequencePoint.Document.Url + "?" +
-                                        ex.SequencePoint.StartLine + "?" +
-                                        ex.SequencePoint.StartColumn;
+                                filename = call.SequencePoint.Document.Url + "?" +
+                                        call.SequencePoint.StartLine + "?" +
+                                        call.SequencePoint.StartColumn;
                             }
                             else
                             {
                                 filename = "-?-?-";
                             }
 
-                            Instruction exitLog = IL1.Create(OpCodes.Call,
+                            Instruction callLog = IL1.Create(OpCodes.Call,
                                 methodDefinition.Module.Import(
                                 typeTraceLogger.GetMethod("LogUserFnDetails",
                                 new Type[] { typeof(string), typeof(string), typeof(string), typeof(string) })));
@@ -607,11 +607,11 @@ namespace Instrumentor.Lib
                             // Each InsertAfter goes directly after the call, so the steps are
                             // written in reverse to end up as LogFilePath, "Called", operand,
                             // filename, then the logger call.
-                            IL1.InsertAfter(ex, exitLog);
-                            IL1.InsertAfter(ex, IL1.Create(OpCodes.Ldstr, filename));
-                            IL1.InsertAfter(ex, IL1.Create(OpCodes.Ldstr, ex.Operand.ToString()));
-                            IL1.InsertAfter(ex, IL1.Create(OpCodes.Ldstr, "Called"));
-                            IL1.InsertAfter(ex, IL1.Create(OpCodes.Ldstr, LogFilePath));
+                            IL1.InsertAfter(call, callLog);
+                            IL1.InsertAfter(call, IL1.Create(OpCodes.Ldstr, filename));
+                            IL1.InsertAfter(call, IL1.Create(OpCodes.Ldstr, call.Operand.ToString()));
+                            IL1.InsertAfter(call, IL1.Create(OpCodes.Ldstr, "Called"));
+                            IL1.InsertAfter(call, IL1.Create(OpCodes.Ldstr, LogFilePath));
 
                         }
                         methodDefinition.Body.OptimizeMacros();
