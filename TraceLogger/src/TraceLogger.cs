@@ -402,8 +402,6 @@ namespace TraceLogger
         /// </summary>
         public static void LogUserFnDetailsCommon(String fileName, String callType, string methodName, string lineDetails, string values)
         {
-            int threadId = Thread.CurrentThread.ManagedThreadId;
-            
             string path = null;
             if (_logPath.Length > 0)
             {
@@ -701,7 +699,7 @@ namespace TraceLogger
             {
                 try
                 {
-                    ipcclient = ipcclient = (ITraceLoggerIPC)Activator.GetObject(typeof(ITraceLoggerIPC), "ipc://TraceLoggerServer/TraceLoggerMessage.rem");
+                    ipcclient = (ITraceLoggerIPC)Activator.GetObject(typeof(ITraceLoggerIPC), "ipc://TraceLoggerServer/TraceLoggerMessage.rem");
                     return true;
                 }
                 catch (Exception)

@@ -191,7 +191,6 @@ namespace Instrumentor.Lib
                 procHandle.WaitForExit();
                 procHandle.Close();
 
-                string output = outputProcess.ToString();
                 outputProcess = null;
                 // Returns true whenever the utility runs without an exception; its output is not
                 // checked, so true does not prove the handle closed.

@@ -232,10 +232,10 @@ namespace Instrumentor.Lib
             
             // The logger is loaded through reflection so its LogUserFnDetails overloads can be
             // found by argument types and imported into the target.
-            Assembly assemblyLogger = Assembly.LoadFrom(TraceDllPath); ;
+            Assembly assemblyLogger = Assembly.LoadFrom(TraceDllPath);
             if (assemblyLogger == null)
             {
-                errorMessage = string.Format("Failed to load TraceLogger dll.");
+                errorMessage = "Failed to load TraceLogger dll.";
                 PostStatusMessage(errorMessage);
                 return false;
             }
@@ -255,7 +255,7 @@ namespace Instrumentor.Lib
 
             if (typeTraceLogger == null)
             {
-                errorMessage = string.Format("TraceLogger.TraceLogger type doesn't exist in TraceLogger.dll.");
+                errorMessage = "TraceLogger.TraceLogger type doesn't exist in TraceLogger.dll.";
                 PostStatusMessage(errorMessage);
                 return false;
             }
@@ -567,11 +567,10 @@ namespace Instrumentor.Lib
                 //get the log entry before call
                 {
 
-                    ILProcessor IL1 = methodDefinition.Body.GetILProcessor();
                     {
                         List<Instruction> callInstructions = new List<Instruction>();
                         //get list of call instructions
-                        foreach (var instr in IL1.Body.Instructions)
+                        foreach (var instr in IL.Body.Instructions)
                         {
                             // This scan runs after the entry and exit logging are in, so those
                             // logger calls are filtered out by operand text to avoid logging them.
@@ -598,7 +597,7 @@ namespace Instrumentor.Lib
                                 filename = "-?-?-";
                             }
 
-                            Instruction callLog = IL1.Create(OpCodes.Call,
+                            Instruction callLog = IL.Create(OpCodes.Call,
                                 methodDefinition.Module.Import(
                                 typeTraceLogger.GetMethod("LogUserFnDetails",
                                 new Type[] { typeof(string), typeof(string), typeof(string), typeof(string) })));
@@ -607,11 +606,11 @@ namespace Instrumentor.Lib
                             // Each InsertAfter goes directly after the call, so the steps are
                             // written in reverse to end up as LogFilePath, "Called", operand,
                             // filename, then the logger call.
-                            IL1.InsertAfter(call, callLog);
-                            IL1.InsertAfter(call, IL1.Create(OpCodes.Ldstr, filename));
-                            IL1.InsertAfter(call, IL1.Create(OpCodes.Ldstr, call.Operand.ToString()));
-                            IL1.InsertAfter(call, IL1.Create(OpCodes.Ldstr, "Called"));
-                            IL1.InsertAfter(call, IL1.Create(OpCodes.Ldstr, LogFilePath));
+                            IL.InsertAfter(call, callLog);
+                            IL.InsertAfter(call, IL.Create(OpCodes.Ldstr, filename));
+                            IL.InsertAfter(call, IL.Create(OpCodes.Ldstr, call.Operand.ToString()));
+                            IL.InsertAfter(call, IL.Create(OpCodes.Ldstr, "Called"));
+                            IL.InsertAfter(call, IL.Create(OpCodes.Ldstr, LogFilePath));
 
                         }
                         methodDefinition.Body.OptimizeMacros();
